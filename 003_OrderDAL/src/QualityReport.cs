@@ -91,7 +91,7 @@ namespace Order.DAL
                               new DBHelper.Parameter("@Mflag", DbType.Boolean,50,ParameterDirection.Input,false)
                           };
 
-            recordInfoEntityList = DBHelper.ExecuteStoredProcedureWithQuery("D_QueryJSDatas", out pOuts, pars).Tables[0].Select("billtype=11").ToList();
+            recordInfoEntityList = DBHelper.ExecuteStoredProcedureWithQuery("D_QueryJSDatas", ref pOuts, pars).Tables[0].Select("billtype=11").ToList();
 
 
             return recordInfoEntityList;
