@@ -1,7 +1,8 @@
 // Stand-in for SQL Server, which these machines do not have: a console program speaking TDS 7.4
 // (the protocol SqlConnection uses) on 127.0.0.1 and [::1], handing the SQL to SQLite through
 // Mono.Data.Sqlite, one SQLite file per database and a master catalog of them. It carries out
-// only what the project's SQL and calls use (see Session.cs).
+// only what the project's SQL and calls use (see Session.cs), and records its version in the
+// registry where SQL Server's setup does.
 //   mono SqlServer.exe --data <folder> --password <sa password> [--port 1433] [-i script.sql ...]
 using System;
 using System.Collections.Generic;
@@ -11,6 +12,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Microsoft.Win32;
 using Mono.Data.Sqlite;
 
 static class Server
@@ -39,6 +41,9 @@ static class Server
             return 2;
         }
         Directory.CreateDirectory(Data);
+        // Where SQL Server's setup records its version.
+        using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\MSSQLServer\MSSQLServer\CurrentVersion"))
+            key.SetValue("CurrentVersion", "10.50.1600.1");
         using (SqliteConnection master = Open(Path.Combine(Data, "master.db")))
         using (SqliteCommand create = new SqliteCommand("CREATE TABLE IF NOT EXISTS sysdatabases (name TEXT PRIMARY KEY COLLATE NOCASE, filename TEXT)", master))
             create.ExecuteNonQuery();

@@ -557,12 +557,82 @@ class Session : IDisposable
         {
             Use(x.Groups[1].Value.Trim('[', ']'), 911);
         }
+        else if ((x = Regex.Match(sql, @"^BACKUP\s+DATABASE\s+(\S+)\s+TO\s+DISK\s*=\s*(\S+)$", Options)).Success)
+        {
+            Backup(Arg(x.Groups[1].Value, vars), Arg(x.Groups[2].Value, vars));
+        }
+        else if ((x = Regex.Match(sql, @"^RESTORE\s+FILELISTONLY\s+FROM\s+DISK\s*=\s*(\S+)$", Options)).Success)
+        {
+            Write(FileList(Arg(x.Groups[1].Value, vars)), done);
+            return;
+        }
+        else if ((x = Regex.Match(sql, @"^RESTORE\s+DATABASE\s+(\S+)\s+FROM\s+DISK\s*=\s*(\S+)\s+WITH\s+(.*)$", Options)).Success)
+        {
+            Restore(Arg(x.Groups[1].Value, vars), Arg(x.Groups[2].Value, vars), x.Groups[3].Value, vars);
+        }
         else
         {
             Write(Run(sql, vars), done);
             return;
         }
         Done(done, 0x01, 0, 0);
+    }
+
+    /// <summary>A name, string or @variable of BACKUP and RESTORE; a backslash is a folder separator.</summary>
+    static string Arg(string token, IDictionary<string, object> vars)
+    {
+        object value;
+        if (!token.StartsWith("@"))
+            return token.Trim('\'', '[', ']').Replace('\\', '/');
+        if (vars == null || !vars.TryGetValue(token, out value))
+            throw new SqlError(137, 15, "Must declare the scalar variable \"" + token + "\".");
+        return Convert.ToString(value).Replace('\\', '/');
+    }
+
+    /// <summary>BACKUP DATABASE: a copy of the database holding its logical file names.</summary>
+    void Backup(string name, string file)
+    {
+        string source = Server.FileOf(name);
+        if (source == null)
+            throw new SqlError(911, 16, "Database '" + name + "' does not exist. Make sure that the name is entered correctly.");
+        File.Delete(file);
+        using (SqliteConnection connection = Server.Open(source))
+            Run("VACUUM INTO @file", new Dictionary<string, object> { { "@file", file } }, connection);
+        using (SqliteConnection backup = Server.Open(file))
+        {
+            Run("CREATE TABLE __backup_files (LogicalName nvarchar(128), PhysicalName nvarchar(260), Type char(1))", null, backup);
+            Run("INSERT INTO __backup_files VALUES (@name, @file, 'D'), (@log, @file, 'L')",
+                new Dictionary<string, object> { { "@name", name }, { "@log", name + "_log" }, { "@file", source } }, backup);
+        }
+    }
+
+    /// <summary>RESTORE FILELISTONLY: the backup's files, data file first.</summary>
+    Result FileList(string file)
+    {
+        if (!File.Exists(file))
+            throw new SqlError(3201, 16, "Cannot open backup device '" + file + "'. Operating system error 2(The system cannot find the file specified.).");
+        using (SqliteConnection backup = Server.Open(file))
+            return Run("SELECT LogicalName, PhysicalName, Type FROM __backup_files ORDER BY Type", null, backup);
+    }
+
+    /// <summary>RESTORE DATABASE ... WITH MOVE logical TO path, ...: the database created or replaced at the data path.</summary>
+    void Restore(string name, string file, string with, IDictionary<string, object> vars)
+    {
+        Result files = FileList(file);
+        string data = Path.Combine(Server.Data, name + ".db");
+        foreach (Match move in Regex.Matches(with, @"MOVE\s+(\S+)\s+TO\s+([^\s,]+)", Options))
+        {
+            string logical = Arg(move.Groups[1].Value, vars);
+            object[] row = files.Rows.FirstOrDefault(r => logical.Equals((string)r[0], StringComparison.OrdinalIgnoreCase));
+            if (row == null)
+                throw new SqlError(3234, 16, "Logical file '" + logical + "' is not part of database '" + name + "'. Use RESTORE FILELISTONLY to list the logical file names.");
+            if ((string)row[2] == "D")
+                data = Arg(move.Groups[2].Value, vars);
+        }
+        File.Copy(file, data, true);
+        using (SqliteConnection restored = Server.Open(data))
+            Run("DROP TABLE __backup_files", null, restored);
+        Server.Register(name, data);
     }
 
     /// <summary>Runs a stored procedure: parameters bound by name, the body statement by statement.</summary>
@@ -650,9 +720,9 @@ class Session : IDisposable
     }
 
     /// <summary>Runs one statement in SQLite, its @variables bound from vars.</summary>
-    Result Run(string sql, IDictionary<string, object> vars)
+    Result Run(string sql, IDictionary<string, object> vars, SqliteConnection connection = null)
     {
-        using (SqliteCommand command = new SqliteCommand(sql, db))
+        using (SqliteCommand command = new SqliteCommand(sql, connection ?? db))
         {
             foreach (Match p in Regex.Matches(Regex.Replace(sql, "'[^']*'", ""), @"@\w+"))
             {
