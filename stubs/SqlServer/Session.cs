@@ -515,12 +515,26 @@ class Session : IDisposable
         if (file == null)
             throw error == 4060
                 ? new SqlError(4060, 11, "Cannot open database \"" + name + "\" requested by the login. The login failed.")
-                : new SqlError(911, 16, "Database '" + name + "' does not exist. Make sure that the name is entered correctly.");
+                : NoDatabase(name);
         if (db != null)
             db.Dispose();
         db = Server.Open(file);
         Token(0xE3, b => { b.Write((byte)1); BVarchar(b, name); BVarchar(b, database); });
         database = name;
+    }
+
+    static SqlError NoDatabase(string name)
+    {
+        return new SqlError(911, 16, "Database '" + name + "' does not exist. Make sure that the name is entered correctly.");
+    }
+
+    /// <summary>The value of a T-SQL @variable.</summary>
+    static object Variable(string name, IDictionary<string, object> vars)
+    {
+        object value;
+        if (vars == null || !vars.TryGetValue(name, out value))
+            throw new SqlError(137, 15, "Must declare the scalar variable \"" + name + "\".");
+        return value;
     }
 
     void Batch(string sql, IDictionary<string, object> vars, byte done)
@@ -581,12 +595,7 @@ class Session : IDisposable
     /// <summary>A name, string or @variable of BACKUP and RESTORE; a backslash is a folder separator.</summary>
     static string Arg(string token, IDictionary<string, object> vars)
     {
-        object value;
-        if (!token.StartsWith("@"))
-            return token.Trim('\'', '[', ']').Replace('\\', '/');
-        if (vars == null || !vars.TryGetValue(token, out value))
-            throw new SqlError(137, 15, "Must declare the scalar variable \"" + token + "\".");
-        return Convert.ToString(value).Replace('\\', '/');
+        return (token.StartsWith("@") ? Convert.ToString(Variable(token, vars)) : token.Trim('\'', '[', ']')).Replace('\\', '/');
     }
 
     /// <summary>BACKUP DATABASE: a copy of the database holding its logical file names.</summary>
@@ -594,7 +603,7 @@ class Session : IDisposable
     {
         string source = Server.FileOf(name);
         if (source == null)
-            throw new SqlError(911, 16, "Database '" + name + "' does not exist. Make sure that the name is entered correctly.");
+            throw NoDatabase(name);
         File.Delete(file);
         using (SqliteConnection connection = Server.Open(source))
             Run("VACUUM INTO @file", new Dictionary<string, object> { { "@file", file } }, connection);
@@ -726,11 +735,9 @@ class Session : IDisposable
         {
             foreach (Match p in Regex.Matches(Regex.Replace(sql, "'[^']*'", ""), @"@\w+"))
             {
-                object value;
                 if (command.Parameters.Contains(p.Value))
                     continue;
-                if (vars == null || !vars.TryGetValue(p.Value, out value))
-                    throw new SqlError(137, 15, "Must declare the scalar variable \"" + p.Value + "\".");
+                object value = Variable(p.Value, vars);
                 if (value is DateTime)
                     value = ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss.fff");
                 else if (value is Guid)
