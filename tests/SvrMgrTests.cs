@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Text;
 using System.ServiceProcess;
 using System.Text.RegularExpressions;
@@ -70,14 +71,50 @@ public class SvrMgrTests
         Assert.Contains("安装服务完成,安装服务数目:2", File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SvrMgr.log")));
     }
 
+    /// <summary>The server's own settings, from memcached's "stats settings"; empty while it does not answer.</summary>
+    static string Settings(int port)
+    {
+        try
+        {
+            using (TcpClient client = new TcpClient("127.0.0.1", port))
+            {
+                StreamWriter writer = new StreamWriter(client.GetStream()) { NewLine = "\r\n", AutoFlush = true };
+                StreamReader reader = new StreamReader(client.GetStream());
+                writer.WriteLine("stats settings");
+                StringBuilder settings = new StringBuilder();
+                for (string line; (line = reader.ReadLine()) != null && line != "END"; )
+                    settings.AppendLine(line);
+                return settings.ToString();
+            }
+        }
+        catch (SocketException)
+        {
+            return "";
+        }
+    }
+
     [Theory]
-    [InlineData("true")]
-    [InlineData("false")]
-    public void SettingsRoundTripThroughTheRegistry(string allowReturnError)
+    [InlineData("true", "off")]
+    [InlineData("false", "on")]
+    public void SettingsRoundTripThroughTheRegistry(string allowReturnError, string evictions)
     {
         Run("install", "1", "20112", "32", allowReturnError);
         WaitFor(() => Installed() == 1);
         Assert.Contains("进程数：1，起始端口：20112，内存限制(MB)：32，允许返回错误：" + bool.Parse(allowReturnError), Run("status"));
+        // Allowing errors is memcached's -M: an error when memory is full, instead of evictions.
+        Run("start");
+        WaitFor(() => Settings(20112) != "");
+        Assert.Contains("STAT evictions " + evictions, Settings(20112));
+        Run("uninstall");
+        WaitFor(() => Installed() == 0);
+    }
+
+    [Fact]
+    public void ElevenInstancesAreAllStartedAndUninstalled()
+    {
+        Run("install", "11", "20120", "8", "false");
+        WaitFor(() => Installed() == 11);
+        Assert.Contains("启动服务成功,启动服务数目:11", Run("start"));
         Run("uninstall");
         WaitFor(() => Installed() == 0);
     }

@@ -8,6 +8,7 @@ using Enyim.Caching.Memcached;
 using Enyim.Caching.Configuration;
 using System.Windows.Forms;
 using System.Net;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 
 namespace SvrMgr
@@ -15,7 +16,8 @@ namespace SvrMgr
     #region 数据对象结构
     /// <summary>
     /// Settings for one install: how many instances, the first port, the memory limit passed to -m,
-    /// and whether the -M switch is omitted.
+    /// and whether the -M switch is passed (memcached then returns an error when its memory is full
+    /// instead of evicting items).
     /// </summary>
     internal class MemcachedServiceParam
     {
@@ -62,7 +64,7 @@ namespace SvrMgr
     #endregion
 
     /// <summary>
-    /// Installs, starts, stops and removes services named "memcached" plus a one-character suffix,
+    /// Installs, starts, stops and removes services named "memcached" plus their number,
     /// and reads their settings and statistics.
     /// </summary>
     internal class MemcachedService
@@ -106,15 +108,15 @@ namespace SvrMgr
                 foreach (ServiceController sc in list)
                 {
                     string serName = sc.ServiceName;
-                    // Matches only names that are "memcached" plus exactly one character.
-                    // memcached0 to memcached9 match, but memcached10 does not, because its first
-                    // ten characters are "memcached1".
-                    if (serName.Substring(0, serName.Length - 1) == "memcached")
+                    // Matches the names InstallServices gives: "memcached" plus the instance's number.
+                    if (Regex.IsMatch(serName, "^memcached[0-9]+$"))
                     {
                         // Only stopped or stop-pending services are started, so the logged count
-                        // excludes services that were already running.
+                        // excludes services that were already running. A stop-pending service can
+                        // be started only once it has stopped.
                         if (sc.Status.Equals(ServiceControllerStatus.Stopped) || sc.Status.Equals(ServiceControllerStatus.StopPending))
                         {
+                            sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                             sc.Start();
                             processNum++;
                         }
@@ -154,7 +156,7 @@ namespace SvrMgr
                     foreach (ServiceController sc in list)
                     {
                         string serName = sc.ServiceName;
-                        if (serName.Substring(0, serName.Length - 1) == "memcached")
+                        if (Regex.IsMatch(serName, "^memcached[0-9]+$"))
                         {
                             if (sc.Status.Equals(ServiceControllerStatus.StartPending) || sc.Status.Equals(ServiceControllerStatus.Running))
                                 sc.Stop();
@@ -182,7 +184,7 @@ namespace SvrMgr
             foreach (ServiceController sc in list)
             {
                 string serName = sc.ServiceName;
-                if (serName.Substring(0, serName.Length - 1) == "memcached")
+                if (Regex.IsMatch(serName, "^memcached[0-9]+$"))
                 {
                     return true;
                 }
@@ -213,7 +215,7 @@ namespace SvrMgr
             foreach (ServiceController sc in list)
             {
                 string serName = sc.ServiceName;
-                if (serName.Substring(0, serName.Length - 1) == "memcached")
+                if (Regex.IsMatch(serName, "^memcached[0-9]+$"))
                 {
                     if (sc.Status.Equals(ServiceControllerStatus.StartPending) || sc.Status.Equals(ServiceControllerStatus.Running))
                         return true;
@@ -235,7 +237,7 @@ namespace SvrMgr
             foreach (ServiceController sc in list)
             {
                 string serName = sc.ServiceName;
-                if (serName.Substring(0, serName.Length - 1) == "memcached")
+                if (Regex.IsMatch(serName, "^memcached[0-9]+$"))
                 {
                     DoExecuteCmd("sc delete \"" + serName + "\"", true);
                 }
@@ -265,7 +267,7 @@ namespace SvrMgr
                 string port = string.Empty;
                 string serviceName = string.Empty;
                 // The surrounding spaces keep the switch separate from the -m value.
-                if (!returnError) allowReturnError = "  -M  ";
+                if (returnError) allowReturnError = "  -M  ";
                 for (int i = 0; i < ProcessNum; i++)
                 {
                     // Ports and names are consecutive. For example, StartPort 20002 and ProcessNum
@@ -275,7 +277,9 @@ namespace SvrMgr
                     string cmd = string.Empty;
                     string dir = AppDomain.CurrentDomain.BaseDirectory;
 
-                    string exeArg = dir + "\\memcached.exe -d runservice -p " + port + " -m " + LimitBityes + allowReturnError;
+                    // The program's path is quoted (\" inside binpath) so that a folder with spaces
+                    // runs this memcached.exe.
+                    string exeArg = "\\\"" + dir + "\\memcached.exe\\\" -d runservice -p " + port + " -m " + LimitBityes + allowReturnError;
                     cmd = "sc create " + serviceName;
                     // sc requires the space after "binpath=" and "start=".
                     cmd += " binpath= \"" + exeArg + "\"";
@@ -322,7 +326,7 @@ namespace SvrMgr
         {
             // Writing under HKLM needs administrative rights. Otherwise CreateSubKey throws, and
             // InstallServices logs the exception.
-            using (RegistryKey tmpRegistryKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE").CreateSubKey(@"Calmebex").CreateSubKey(@"Carpa").CreateSubKey(@"SvrMgr"))
+            using (RegistryKey tmpRegistryKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Calmebex\Carpa\SvrMgr"))
             {
                 tmpRegistryKey.SetValue("N", mcSvrParam.ProcessNum);
                 tmpRegistryKey.SetValue("StartPort", mcSvrParam.StartPort);
@@ -338,9 +342,9 @@ namespace SvrMgr
             MemcachedServiceParam mp = new MemcachedServiceParam();
             try
             {
-                // If any key in the chain is missing, OpenSubKey returns null and the next call
-                // throws. The catch turns that into a null result.
-                using (RegistryKey tmpRegistryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE").OpenSubKey("Calmebex").OpenSubKey("Carpa").OpenSubKey("SvrMgr"))
+                // If the key is missing, OpenSubKey returns null and GetValue throws. The catch
+                // turns that into a null result.
+                using (RegistryKey tmpRegistryKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Calmebex\Carpa\SvrMgr"))
                 {
                     // A missing value comes back from GetValue as null, which Convert turns into 0
                     // or false rather than an error. A value above 32767 overflows Int16 and makes
@@ -369,8 +373,9 @@ namespace SvrMgr
                 // rather than McSvrParam.
                 conf.Servers.Add(new IPEndPoint(tmpip, p.StartPort + i));
             }
-            MemcachedClient client = new MemcachedClient(conf);
-            Enyim.Caching.Memcached.ServerStats stats = client.Stats();
+            Enyim.Caching.Memcached.ServerStats stats;
+            using (MemcachedClient client = new MemcachedClient(conf))
+                stats = client.Stats();
 
             Hashtable hash = new Hashtable();
             for (int i = 0; i < p.ProcessNum; i++)

@@ -9,7 +9,7 @@ namespace SvrMgr
     {
         const string Usage =
 @"SvrMgr install 进程数 起始端口 内存限制(MB) 是否允许返回错误(true/false)
-  （安装memcached服务 memcached0、memcached1……，端口从起始端口依次加一，不允许返回错误时加 -M 参数）
+  （安装memcached服务 memcached0、memcached1……，端口从起始端口依次加一，允许返回错误时加 -M 参数）
 SvrMgr uninstall | start | stop | kill
   （卸载、启动、停止服务，kill 杀掉所有memcached进程）
 SvrMgr status

@@ -1,6 +1,7 @@
 // Stand-in for the EnyimMemcached client, whose package is not served here: only the names SvrMgr
 // calls. Stats() asks each configured server for its statistics with memcached's text protocol
-// command "stats"; a server that does not answer has none.
+// command "stats"; a server that does not answer has none. Each call opens and closes its own
+// connections, so Dispose has nothing left to release.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -49,7 +50,7 @@ namespace Enyim.Caching.Memcached
 
 namespace Enyim.Caching
 {
-    public class MemcachedClient
+    public class MemcachedClient : IDisposable
     {
         readonly MemcachedClientConfiguration configuration;
 
@@ -88,6 +89,10 @@ namespace Enyim.Caching
                 }
             }
             return new ServerStats(servers);
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

@@ -2,11 +2,12 @@
 // manager (Mono's GetServices() throws NotImplementedException): the members SvrMgr calls, over
 // the services table that cmd.exe's sc commands keep (ServiceTable.cs). Start runs the service's
 // binpath command line, with no console, as a Windows service has none; Status is Running while
-// that process lives; Stop ends it.
+// that process lives; Stop ends it; WaitForStatus polls Status.
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 
 namespace System.ServiceProcess
 {
@@ -71,6 +72,15 @@ namespace System.ServiceProcess
                     Process.GetProcessById(int.Parse(row[2])).Kill();
                 row[2] = "0";
             });
+        }
+
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
+        {
+            for (DateTime end = DateTime.Now + timeout; Status != desiredStatus; Thread.Sleep(100))
+            {
+                if (DateTime.Now > end)
+                    throw new TimeoutException("Service " + ServiceName + " did not reach " + desiredStatus + " in " + timeout + ".");
+            }
         }
 
         /// <summary>Whether the process lives and has not ended as a zombie (Linux's /proc).</summary>

@@ -1,6 +1,6 @@
 // Stand-in for Windows' %windir%\system32\cmd.exe as MemcachedService feeds it: it reads the
 // command lines written to it and carries out
-//   sc create NAME binpath= "..." start= auto displayname= "..."
+//   sc create NAME binpath= "..." start= auto displayname= "..."   (\" inside binpath is a quote)
 //   sc delete "NAME"
 // on the service manager stand-in's table (stubs/ServiceProcess/ServiceTable.cs); "Exit" ends it.
 using System;
@@ -13,7 +13,7 @@ static class Cmd
     {
         for (string line; (line = Console.In.ReadLine()) != null && !line.Trim().Equals("Exit", StringComparison.OrdinalIgnoreCase); )
         {
-            Match create = Regex.Match(line, "^\\s*sc\\s+create\\s+(\\S+)\\s+binpath=\\s*\"([^\"]*)\"", RegexOptions.IgnoreCase);
+            Match create = Regex.Match(line, "^\\s*sc\\s+create\\s+(\\S+)\\s+binpath=\\s*\"((?:\\\\\"|[^\"])*)\"", RegexOptions.IgnoreCase);
             Match delete = Regex.Match(line, "^\\s*sc\\s+delete\\s+\"?([^\"\\s]+)\"?", RegexOptions.IgnoreCase);
             string result;
             if (create.Success)
@@ -24,7 +24,7 @@ static class Cmd
                     if (rows.Any(r => r[0] == create.Groups[1].Value))
                         result = "[SC] CreateService FAILED 1073: The specified service already exists.";
                     else
-                        rows.Add(new[] { create.Groups[1].Value, create.Groups[2].Value, "0" });
+                        rows.Add(new[] { create.Groups[1].Value, create.Groups[2].Value.Replace("\\\"", "\""), "0" });
                 });
             }
             else if (delete.Success)
