@@ -89,6 +89,16 @@ public class QualityReportTests
     public void QueryQrIDListsEveryReport()
     {
         Assert.Equal("1,2", bll.QueryQrID());
+        DBHelper.ExecuteNonQuery("DELETE FROM GSP_N_QualityReport");
+        try
+        {
+            Assert.Equal("", bll.QueryQrID());
+        }
+        finally
+        {
+            foreach (string insert in File.ReadLines(Path.Combine(Folders.Root, "examples", "OrderWeb", "Script", "SampleData.sql")).Where(l => l.StartsWith("INSERT INTO GSP_N_QualityReport")))
+                DBHelper.ExecuteNonQuery(insert);
+        }
     }
 
     [Fact]
@@ -97,19 +107,37 @@ public class QualityReportTests
         string web = Path.Combine(Folders.Root, "examples", "OrderWeb"), images = Path.Combine(web, "images");
         foreach (string file in Directory.GetFiles(images, "*.jpg"))
             File.Delete(file);
-        ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(web, "bin", "OrderWeb.exe") + "\" \"QualityReport.ashx?type=1&id=YP\"")
+        Func<string, string> request = query =>
         {
-            UseShellExecute = false,
-            RedirectStandardOutput = true,
-            StandardOutputEncoding = Encoding.UTF8
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(web, "bin", "OrderWeb.exe") + "\" \"QualityReport.ashx?" + query + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                StandardOutputEncoding = Encoding.UTF8
+            };
+            start.EnvironmentVariables["LANG"] = "C.UTF-8";
+            Process example = Process.Start(start);
+            string text = example.StandardOutput.ReadToEnd();
+            example.WaitForExit();
+            return text;
         };
-        start.EnvironmentVariables["LANG"] = "C.UTF-8";
-        Process example = Process.Start(start);
-        string output = example.StandardOutput.ReadToEnd();
-        example.WaitForExit();
+        string output = request("type=1&id=YP");
 
-        Assert.Contains("BG001 阿莫西林胶囊 PH240101 广州白云制药厂\n  " + Path.Combine(images, "图片0.jpg") + "\n  " + Path.Combine(images, "图片1.jpg"), output);
+        Assert.Contains("BG001 阿莫西林胶囊 PH240101 广州白云制药厂\n  " + Path.Combine(images, "图片1_0.jpg") + "\n  " + Path.Combine(images, "图片1_1.jpg"), output);
         Assert.Contains("BG002 板蓝根颗粒 PH240202 广州白云制药厂\n  无图片", output);
-        Assert.Equal(DBHelper.ExecuteScalar("SELECT Photo FROM xw_image WHERE ord = 2"), File.ReadAllBytes(Path.Combine(images, "图片1.jpg")));
+        Assert.Equal(DBHelper.ExecuteScalar("SELECT Photo FROM xw_image WHERE ord = 2"), File.ReadAllBytes(Path.Combine(images, "图片1_1.jpg")));
+
+        // A later request for another report gets that report's image, not a file already there.
+        byte[] photo = { 0xFF, 0xD8, 0xFF, 0xE0, 0x03, 0xFF, 0xD9 };
+        DBHelper.ExecuteNonQuery("INSERT INTO xw_image VALUES (@Photo, 3)", DBHelperTests.In("Photo", DbType.Binary, photo));
+        try
+        {
+            output = request("type=1&id=YP&qualityCode=BG002");
+        }
+        finally
+        {
+            DBHelper.ExecuteNonQuery("DELETE FROM xw_image WHERE ord = 3");
+        }
+        Assert.Equal(photo, File.ReadAllBytes(output.Split('\n')[1].Trim()));
     }
 }

@@ -17,8 +17,6 @@ namespace Order.BLL
     {
         private readonly Order.DAL.QualityReport dal = new Order.DAL.QualityReport();
 
-        private int j = 0;
-
         /// <summary>
         /// 转义SQL字符串中的单引号
         /// </summary>
@@ -291,7 +289,8 @@ namespace Order.BLL
                 {
                     byte[] buffer = (byte[])dt.Rows[i][0];
                     string cStandPath = HttpContext.Current.Server.MapPath("~/images/");
-                    string filePath = cStandPath + "图片" + (j++) + ".jpg";
+                    // 文件名带报告ID和图片序号，已有的文件就是本报告的这张图片
+                    string filePath = cStandPath + "图片" + ID + "_" + i + ".jpg";
                     if (!File.Exists(filePath))
                     {
                         FileStream fs = new FileStream(filePath, FileMode.Create, FileAccess.Write);
@@ -336,6 +335,8 @@ namespace Order.BLL
             string strSql = "select ID from GSP_N_QualityReport";
             DataTable dt = dal.QuerySQL(strSql);
             string qrid = string.Empty;
+            if (dt == null)//没有检验报告
+                return qrid;
             for (int i=0;i<dt.Rows.Count;i++)
             {
                 qrid = qrid + dt.Rows[i][0] + ",";
