@@ -2,7 +2,7 @@
 // TDS 7.4 as MS-TDS describes it: prelogin (no encryption), login of sa, SQL batches, RPC calls of
 // named procedures and of sp_executesql, transaction manager requests, result sets typed from the
 // declared SQL Server types, output parameters, return status and errors. T-SQL that SQLite lacks:
-// dbo. prefixes, 0x literals, CREATE DATABASE, USE, CREATE PROCEDURE (kept in __procedures, its
+// dbo. prefixes, 0x literals, CREATE DATABASE (and the logical names of ON and LOG ON), USE, CREATE PROCEDURE (kept in __procedures, its
 // body run statement by statement, SELECT @p = expr and RETURN n), BACKUP and RESTORE.
 using System;
 using System.Collections.Generic;
@@ -558,7 +558,7 @@ class Session : IDisposable
     void Statement(string sql, IDictionary<string, object> vars, byte done)
     {
         Match x;
-        if ((x = Regex.Match(sql, @"^CREATE\s+DATABASE\s+(\S+)$", Options)).Success)
+        if ((x = Regex.Match(sql, @"^CREATE\s+DATABASE\s+(\S+)(?:\s+ON\s+\(\s*NAME\s*=\s*([^\s,)]+).*\bLOG\s+ON\s+\(\s*NAME\s*=\s*([^\s,)]+).*)?$", Options)).Success)
         {
             string name = x.Groups[1].Value.Trim('[', ']');
             if (Server.FileOf(name) != null)
@@ -566,6 +566,11 @@ class Session : IDisposable
             string file = Path.Combine(Server.Data, name + ".db");
             File.Delete(file);
             Server.Register(name, file);
+            if (x.Groups[2].Success)
+            {
+                using (SqliteConnection created = Server.Open(file))
+                    LogicalNames(created, Arg(x.Groups[2].Value, null), Arg(x.Groups[3].Value, null));
+            }
         }
         else if ((x = Regex.Match(sql, @"^USE\s+(\S+)$", Options)).Success)
         {
@@ -598,7 +603,14 @@ class Session : IDisposable
         return (token.StartsWith("@") ? Convert.ToString(Variable(token, vars)) : token.Trim('\'', '[', ']')).Replace('\\', '/');
     }
 
-    /// <summary>BACKUP DATABASE: a copy of the database holding its logical file names.</summary>
+    /// <summary>A database's logical file names, kept in its file (from CREATE DATABASE, RESTORE or BACKUP).</summary>
+    void LogicalNames(SqliteConnection database, string data, string log)
+    {
+        Run("CREATE TABLE __backup_files (LogicalName nvarchar(128), PhysicalName nvarchar(260), Type char(1))", null, database);
+        Run("INSERT INTO __backup_files VALUES (@name, '', 'D'), (@log, '', 'L')", new Dictionary<string, object> { { "@name", data }, { "@log", log } }, database);
+    }
+
+    /// <summary>BACKUP DATABASE: a copy of the database holding its logical file names (by default its name and name_log).</summary>
     void Backup(string name, string file)
     {
         string source = Server.FileOf(name);
@@ -609,9 +621,9 @@ class Session : IDisposable
             Run("VACUUM INTO @file", new Dictionary<string, object> { { "@file", file } }, connection);
         using (SqliteConnection backup = Server.Open(file))
         {
-            Run("CREATE TABLE __backup_files (LogicalName nvarchar(128), PhysicalName nvarchar(260), Type char(1))", null, backup);
-            Run("INSERT INTO __backup_files VALUES (@name, @file, 'D'), (@log, @file, 'L')",
-                new Dictionary<string, object> { { "@name", name }, { "@log", name + "_log" }, { "@file", source } }, backup);
+            if (Run("SELECT name FROM sqlite_master WHERE name = '__backup_files'", null, backup).Rows.Count == 0)
+                LogicalNames(backup, name, name + "_log");
+            Run("UPDATE __backup_files SET PhysicalName = @file", new Dictionary<string, object> { { "@file", source } }, backup);
         }
     }
 
@@ -624,7 +636,8 @@ class Session : IDisposable
             return Run("SELECT LogicalName, PhysicalName, Type FROM __backup_files ORDER BY Type", null, backup);
     }
 
-    /// <summary>RESTORE DATABASE ... WITH MOVE logical TO path, ...: the database created or replaced at the data path.</summary>
+    /// <summary>RESTORE DATABASE ... WITH MOVE logical TO path, ...: the database created or replaced at the data path,
+    /// keeping the backup's logical file names.</summary>
     void Restore(string name, string file, string with, IDictionary<string, object> vars)
     {
         Result files = FileList(file);
@@ -639,8 +652,6 @@ class Session : IDisposable
                 data = Arg(move.Groups[2].Value, vars);
         }
         File.Copy(file, data, true);
-        using (SqliteConnection restored = Server.Open(data))
-            Run("DROP TABLE __backup_files", null, restored);
         Server.Register(name, data);
     }
 
