@@ -25,6 +25,20 @@ public class SqlConfigTests
     }
 
     [Fact]
+    public void BackupWhoseLogIsNotNamedAfterItsDataFileRestored()
+    {
+        string dir = Folders.New("restored");
+        using (SqlConnection master = new SqlConnection(DBHelper.connectionStr.Replace("OrderDB", "master")))
+        {
+            master.Open();
+            new SqlCommand(@"CREATE DATABASE Sales ON (NAME = Sales_dat, FILENAME = 'C:\data\saledat.mdf') LOG ON (NAME = Sales_log, FILENAME = 'C:\data\salelog.ldf')", master).ExecuteNonQuery();
+        }
+        Assert.True(config.BackupDB("sa", Password, "Sales", dir + @"\Sales.bak"));
+        Assert.True(config.RestoreDB("sa", Password, "SalesCopy", dir + @"\Sales.bak", dir + @"\restored"));
+        Assert.True(File.Exists(Path.Combine(dir, "restored", "SalesCopy.mdf")));
+    }
+
+    [Fact]
     public void RestoreFromAMissingFileFails()
     {
         string dir = Folders.New();

@@ -33,9 +33,10 @@ namespace ncarpa
 
             try
             {
-                string logicalName = this.RetrieveLogicalName(sh, RestoreFromFile);
+                string logicalName = this.RetrieveLogicalName(sh, RestoreFromFile, "D");
+                string logName = this.RetrieveLogicalName(sh, RestoreFromFile, "L");
                 // The connection from the first OpenDB is still held, so this call only re-runs
-                // the string replacements.
+                // the building of the connection string.
                 sh.OpenDB();
                 string sql = @"RESTORE DATABASE @DBName  FROM DISK = @SrcFileName
                         WITH MOVE @LogicalName TO @DataFile,
@@ -43,22 +44,21 @@ namespace ncarpa
 
                 // Data and log files move into RestoreToDir and are named after dbname. For
                 // example, "sales" with "D:\data" gives D:\data\sales.mdf and
-                // D:\data\sales_log.ldf. The log's logical name is taken as the data logical name
-                // plus "_log".
+                // D:\data\sales_log.ldf. Both logical names are read from the backup.
                 sh.Exec(sql,
                     new SqlParameter("@DBName", dbname),
                     new SqlParameter("@SrcFileName", RestoreFromFile),
                     new SqlParameter("@LogicalName", logicalName),
                     new SqlParameter("@DataFile", RestoreToDir + @"\" + dbname + ".mdf"),
-                    new SqlParameter("@LogName", logicalName + "_log"),
+                    new SqlParameter("@LogName", logName),
                     new SqlParameter("@LogFile", RestoreToDir + @"\" + dbname + "_log.ldf"));
                 return true;
             }
-            catch
+            catch (Exception ex)
             {
-                // Any failure, including a SqlException, is replaced by a plain Exception, and the
-                // underlying error is not kept.
-                throw new Exception("无法恢复数据库");
+                // Any failure, including a SqlException, is replaced by a plain Exception that
+                // keeps the underlying error as its InnerException.
+                throw new Exception("无法恢复数据库", ex);
             }
             finally
             {
@@ -67,7 +67,7 @@ namespace ncarpa
         }
 
 
-        private string RetrieveLogicalName(SqlHelper sh, string backupfilename)
+        private string RetrieveLogicalName(SqlHelper sh, string backupfilename, string type)
         {
 
             string sql = @"RESTORE FILELISTONLY FROM DISK = @backupfilename";
@@ -77,22 +77,19 @@ namespace ncarpa
                 // connection, which cannot execute while a reader is open.
                 using (SqlDataReader sdr = sh.Query(sql, new SqlParameter("@backupfilename", backupfilename)))
                 {
-                    if (sdr.Read())
+                    // The first file of the type asked for is used: D for data, L for the log.
+                    while (sdr.Read())
                     {
-                        // Only the first row's LogicalName is used.
-                        return (string)sdr["LogicalName"];
+                        if ((string)sdr["Type"] == type)
+                            return (string)sdr["LogicalName"];
                     }
-                    else
-                    {
-                        throw new Exception("无法恢复数据库逻辑名称");
-                    }
+                    throw new Exception("无法恢复数据库逻辑名称");
                 }
             }
-            catch
+            catch (SqlException ex)
             {
-                // Any failure, including an empty result, returns "", and the restore then runs
-                // with that name.
-                return "";
+                // The file list could not be read, for example from a missing backup file.
+                throw new Exception("无法恢复数据库逻辑名称", ex);
             }
         }
 
@@ -156,16 +153,15 @@ namespace ncarpa
         string _dbuser = "";
         string _dbpassword = "";
         SqlConnection _conn = null;
-        string connstr = "Data Source=${dbhost};Database=${dbname}; User ID=${dbuser}; Password=${dbpassword}";
+        string connstr = "Data Source=${dbhost};Database=${dbname}";
         public void OpenDB()
         {
             // The placeholders are replaced only once, because after the first call the string no
-            // longer contains them. Changing DbHost, DbName, DbUser or DbPassword afterwards has
-            // no effect on this instance.
+            // longer contains them. The user and password go through SqlConnectionStringBuilder,
+            // which quotes a value holding ; or =.
             connstr = connstr.Replace("${dbhost}", _dbhost);
             connstr = connstr.Replace("${dbname}", _dbname);
-            connstr = connstr.Replace("${dbuser}", _dbuser);
-            connstr = connstr.Replace("${dbpassword}", _dbpassword);
+            connstr = new SqlConnectionStringBuilder(connstr) { UserID = _dbuser, Password = _dbpassword }.ConnectionString;
             // The connection opens only the first time. CloseDB keeps _conn set, so a later OpenDB
             // does not reopen it.
             if (_conn == null)
