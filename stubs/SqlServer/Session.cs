@@ -2,8 +2,9 @@
 // TDS 7.4 as MS-TDS describes it: prelogin (no encryption), login of sa, SQL batches, RPC calls of
 // named procedures and of sp_executesql, transaction manager requests, result sets typed from the
 // declared SQL Server types, output parameters, return status and errors. T-SQL that SQLite lacks:
-// dbo. prefixes, 0x literals, CREATE DATABASE (and the logical names of ON and LOG ON), USE, CREATE PROCEDURE (kept in __procedures, its
-// body run statement by statement, SELECT @p = expr and RETURN n), BACKUP and RESTORE.
+// dbo. prefixes, 0x literals, CREATE DATABASE (and the logical names of ON and LOG ON), USE,
+// CREATE PROCEDURE (kept in __procedures, its body run statement by statement, SELECT @p = expr
+// and RETURN n), BACKUP and RESTORE.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
