@@ -53,11 +53,10 @@ public class DBHelper
 		int i = 0;
 		while (i < buffer.Length)
 		{
-			byte b = buffer[i];
 			// Byte 13 is a carriage return. Only the bytes before the first one are decoded, so a
 			// trailing line break and anything after it are ignored. With no 13, the whole buffer
 			// is used.
-			if (b == 13)
+			if (buffer[i] == 13)
 			{
 				length = i;
 				break;
@@ -76,10 +75,9 @@ public class DBHelper
 		}
 		for (i = 0; i < buffer.Length; i++)
 		{
-			byte b2 = buffer[i];
 			// XOR with 128 flips only the top bit of each byte, so 0xC1 becomes 0x41 and 0x41
 			// becomes 0xC1. Applying it twice gives back the input.
-			buffer[i] = (byte)(b2 ^ 128);
+			buffer[i] = (byte)(buffer[i] ^ 128);
 		}
 		s = Encoding.Default.GetString(buffer, 0, buffer.Length);
 		// The OLE DB provider keyword is removed because SqlConnection does not accept a Provider
