@@ -22,19 +22,19 @@ namespace SvrMgr
     internal class MemcachedServiceParam
     {
         private int processNum = 1;
-        private ulong limitBityes = 2000;
+        private ulong limitMB = 2000;
         private int startPort = 20002;
         private bool returnError = true;
 
         public MemcachedServiceParam()
         { }
 
-        public MemcachedServiceParam(int num, int startport, ulong limitbtypes,bool b)
+        public MemcachedServiceParam(int num, int startport, ulong limitmb,bool allowReturnError)
         {
             processNum = num;
             startPort = startport;
-            limitBityes = limitbtypes;
-            returnError = b;
+            limitMB = limitmb;
+            returnError = allowReturnError;
         }
 
         public int ProcessNum
@@ -49,10 +49,10 @@ namespace SvrMgr
             set { startPort = value; }
         }
 
-        public ulong LimitBityes
+        public ulong LimitMB
         {
-            get { return limitBityes; }
-            set { limitBityes = value; }
+            get { return limitMB; }
+            set { limitMB = value; }
         }
 
         public bool AllowReturnError
@@ -260,7 +260,7 @@ namespace SvrMgr
                 // only after every create command has been issued.
                 int ProcessNum = mcSvrParam.ProcessNum;
                 int StartPort = mcSvrParam.StartPort;
-                ulong LimitBityes = mcSvrParam.LimitBityes;
+                ulong LimitMB = mcSvrParam.LimitMB;
                 bool returnError = mcSvrParam.AllowReturnError;
 
                 string allowReturnError = string.Empty;
@@ -279,7 +279,7 @@ namespace SvrMgr
 
                     // The program's path is quoted (\" inside binpath) so that a folder with spaces
                     // runs this memcached.exe.
-                    string exeArg = "\\\"" + dir + "\\memcached.exe\\\" -d runservice -p " + port + " -m " + LimitBityes + allowReturnError;
+                    string exeArg = "\\\"" + dir + "\\memcached.exe\\\" -d runservice -p " + port + " -m " + LimitMB + allowReturnError;
                     cmd = "sc create " + serviceName;
                     // sc requires the space after "binpath=" and "start=".
                     cmd += " binpath= \"" + exeArg + "\"";
@@ -332,7 +332,7 @@ namespace SvrMgr
                 tmpRegistryKey.SetValue("StartPort", mcSvrParam.StartPort);
                 // SetValue stores ulong and bool values as strings. LoadRegistryInfo parses them
                 // back with Convert.
-                tmpRegistryKey.SetValue("LimitMB",mcSvrParam.LimitBityes);
+                tmpRegistryKey.SetValue("LimitMB",mcSvrParam.LimitMB);
                 tmpRegistryKey.SetValue("AllowReturnError", mcSvrParam.AllowReturnError);
             }
         }
@@ -351,7 +351,7 @@ namespace SvrMgr
                     // the method return null.
                     mp.ProcessNum = Convert.ToInt16(tmpRegistryKey.GetValue("N"));
                     mp.StartPort = Convert.ToInt32(tmpRegistryKey.GetValue("StartPort"));
-                    mp.LimitBityes = Convert.ToUInt64(tmpRegistryKey.GetValue("LimitMB"));
+                    mp.LimitMB = Convert.ToUInt64(tmpRegistryKey.GetValue("LimitMB"));
                     mp.AllowReturnError = Convert.ToBoolean(tmpRegistryKey.GetValue("AllowReturnError"));
                 }
             }
@@ -362,8 +362,6 @@ namespace SvrMgr
         public Hashtable GetMemcachedStatsByEnyim()
         {
             MemcachedClientConfiguration conf = new MemcachedClientConfiguration();
-            byte[] ipbyte = { 127, 0, 0, 1 };
-            IPAddress tmpip = new IPAddress(ipbyte);
             MemcachedServiceParam p = LoadRegistryInfo();
             if (p == null) 
                 return null;
@@ -371,16 +369,16 @@ namespace SvrMgr
             {
                 // Endpoints come from the registry, so they match the last completed install
                 // rather than McSvrParam.
-                conf.Servers.Add(new IPEndPoint(tmpip, p.StartPort + i));
+                conf.Servers.Add(new IPEndPoint(IPAddress.Loopback, p.StartPort + i));
             }
-            Enyim.Caching.Memcached.ServerStats stats;
+            ServerStats stats;
             using (MemcachedClient client = new MemcachedClient(conf))
                 stats = client.Stats();
 
             Hashtable hash = new Hashtable();
             for (int i = 0; i < p.ProcessNum; i++)
             {
-                IPEndPoint ip = new IPEndPoint(tmpip, p.StartPort + i);
+                IPEndPoint ip = new IPEndPoint(IPAddress.Loopback, p.StartPort + i);
                 IDictionary<string, object> dict = new Dictionary<string, object>();
                 // An empty version means that instance gave no statistics, so it is left out of
                 // the result.
@@ -404,7 +402,7 @@ namespace SvrMgr
                 dict.Add(StatItem.BytesRead.ToString(), stats.GetRaw(ip, StatItem.BytesRead));
                 dict.Add(StatItem.BytesWritten.ToString(), stats.GetRaw(ip, StatItem.BytesWritten));
                 dict.Add(StatItem.MaxBytes.ToString(), stats.GetRaw(ip, StatItem.MaxBytes));
-                hash.Add(tmpip.ToString() + ":" + (p.StartPort + i), dict);
+                hash.Add(IPAddress.Loopback + ":" + (p.StartPort + i), dict);
             }
             return hash;
         }

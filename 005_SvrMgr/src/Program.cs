@@ -50,7 +50,7 @@ SvrMgr stats
                         Console.WriteLine("服务已安装：" + service.ServiceIsExisted() + "，服务运行中：" + service.ServiceIsRuning());
                         MemcachedServiceParam p = service.LoadRegistryInfo();
                         if (p != null)
-                            Console.WriteLine("进程数：" + p.ProcessNum + "，起始端口：" + p.StartPort + "，内存限制(MB)：" + p.LimitBityes + "，允许返回错误：" + p.AllowReturnError);
+                            Console.WriteLine("进程数：" + p.ProcessNum + "，起始端口：" + p.StartPort + "，内存限制(MB)：" + p.LimitMB + "，允许返回错误：" + p.AllowReturnError);
                         break;
                     case "stats":
                         Hashtable stats = service.GetMemcachedStatsByEnyim();
