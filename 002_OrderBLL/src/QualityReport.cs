@@ -227,8 +227,7 @@ namespace Order.BLL
         /// <returns></returns>
         public List<DataRow> QueryBll(string szCustomerID)
         {
-            List<DataRow> dr = dal.QueryRecord(szCustomerID);
-            return dr;
+            return dal.QueryRecord(szCustomerID);
         }
 
         /// <summary>
@@ -243,12 +242,10 @@ namespace Order.BLL
             DataTable dtb = dal.QuerySQL(strSql);
             if (dtb!=null)
             {
-                Ptype ptc = new Ptype();
-                ptc.Unit1 = dtb.Rows[0]["Unit1"].ToString();
-                ptc.Standard = dtb.Rows[0]["Standard"].ToString();
-                ptc.Type = dtb.Rows[0]["Type"].ToString();
-                ptc.BarCode = dtb.Rows[0]["BarCode"].ToString();
-                pt = ptc;
+                pt.Unit1 = dtb.Rows[0]["Unit1"].ToString();
+                pt.Standard = dtb.Rows[0]["Standard"].ToString();
+                pt.Type = dtb.Rows[0]["Type"].ToString();
+                pt.BarCode = dtb.Rows[0]["BarCode"].ToString();
             }
 
             return pt;

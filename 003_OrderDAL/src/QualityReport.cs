@@ -64,8 +64,7 @@ namespace Order.DAL
 
         public DataTable QuerySQL(string strQuery)
         {
-            DataTable dt = new DataTable();
-            dt = DBHelper.ExecuteDataTable( strQuery);
+            DataTable dt = DBHelper.ExecuteDataTable( strQuery);
             if (dt.Rows.Count>0 )  return dt;
             else  return null;
         }
@@ -77,7 +76,6 @@ namespace Order.DAL
         /// <returns></returns>
         public List<DataRow> QueryRecord(string szCustomerID)
         {
-            List<DataRow> recordInfoEntityList = new List<DataRow>();
             DBHelper.Parameter[] pars =
                          {
                               new DBHelper.Parameter("@btypeid", DbType.String,30,ParameterDirection.Input,szCustomerID),
@@ -91,7 +89,7 @@ namespace Order.DAL
                               new DBHelper.Parameter("@Mflag", DbType.Boolean,50,ParameterDirection.Input,false)
                           };
 
-            recordInfoEntityList = DBHelper.ExecuteStoredProcedureWithQuery("D_QueryJSDatas", ref pOuts, pars).Tables[0].Select("billtype=11").ToList();
+            List<DataRow> recordInfoEntityList = DBHelper.ExecuteStoredProcedureWithQuery("D_QueryJSDatas", ref pOuts, pars).Tables[0].Select("billtype=11").ToList();
 
 
             return recordInfoEntityList;
